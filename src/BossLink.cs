@@ -143,9 +143,9 @@ internal static class BossLink
 		};
 		foreach (BossFight fight in Fights)
 		{
-			// Only fights still without a boss can claim here, and spawn flags are not considered,
+			// Only fights that never got a boss can claim here, and spawn flags are not considered,
 			// so the first in-range enemy wins.
-			if (fight.Boss == null && fight.Owner != null && TryClaim(fight, candidate)) return;
+			if (fight.Boss is null && fight.Owner != null && TryClaim(fight, candidate)) return;
 		}
 		Candidates.RemoveAll(c => Time.time - c.Time > CandidateLifetime);
 		Candidates.Add(candidate);
@@ -181,7 +181,8 @@ internal static class BossLink
 	/// <summary>True once the fight is finished, one way or the other.</summary>
 	private static bool TickFight(BossFight fight)
 	{
-		if (fight.Boss == null)
+		// A reference check, since a destroyed boss compares equal to null but is a lost boss.
+		if (fight.Boss is null)
 		{
 			// With NoBossTimeout 10 and StartedAt 100, the fight waits through time 110 and gives
 			// up on the first tick after it.
@@ -193,7 +194,7 @@ internal static class BossLink
 		// A fight that no longer waits for its boss ended on its own and is removed without
 		// FinishLostBoss.
 		if (!fight.IsWaitingFor(fight.Boss)) return true;
-		if (MatchContext.Current?.RemoteEnemies?.GetEnemy(fight.BossNetworkId) == fight.Boss)
+		if (fight.Boss != null && MatchContext.Current?.RemoteEnemies?.GetEnemy(fight.BossNetworkId) == fight.Boss)
 		{
 			fight.BossLostAt = -1f;
 			return false;

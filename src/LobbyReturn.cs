@@ -136,8 +136,7 @@ internal static class LobbyReturn
         AccessTools.Method(LobbyWindowType, "ShowGameActionButtons");
 
     /// <summary>
-    /// Read in TryShowLobby; when it is true, the lobby kind is overwritten and the game action
-    /// buttons are shown.
+    /// Read in TryShowLobby; when it is true, the game action buttons are shown.
     /// </summary>
     static readonly PropertyInfo LobbyCreated = AccessTools.Property(LobbyType, "Created");
 
@@ -531,9 +530,8 @@ internal static class LobbyReturn
             WindowOnLobbyEntered.Invoke(window, [current]);
             if ((bool)LobbyCreated.GetValue(current))
             {
-                // When the lobby's Created flag is set, its kind is overwritten with FriendsOnly
-                // before the game action buttons are shown.
-                LobbyKind.SetValue(current, Enum.Parse(LobbyKindType, "FriendsOnly"));
+                // When the lobby's Created flag is set, the game action buttons are shown; the
+                // lobby keeps the kind it was created with.
                 WindowShowGameActionButtons.Invoke(window, null);
             }
 

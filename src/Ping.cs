@@ -300,8 +300,8 @@ namespace BonkWithFriends.Fixes
                 Vector2 center = new Vector2(Screen.width / 2f, Screen.height / 2f);
                 Vector2 delta = new Vector2(x, y) - center;
                 // A point straight behind lands near the center with no usable direction, so it is
-                // sent to the bottom edge.
-                if (behind && delta.sqrMagnitude < 1f) delta = Vector2.down;
+                // sent to the bottom edge (GUI y grows downward).
+                if (behind && delta.sqrMagnitude < 1f) delta = Vector2.up;
                 // Scales the offset from the center so it just reaches the 40-pixel margin on the
                 // tighter axis; on 1920×1080 an offset of (1920, 100) gives min(920/1920, 500/100)
                 // ≈ 0.48, placing the arrow near (1880, 588). The 0.001 floors avoid dividing by

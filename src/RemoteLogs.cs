@@ -78,9 +78,10 @@ namespace BonkWithFriends.Fixes
                 string line = $"{eventArgs.Level}:{eventArgs.Source.SourceName}] {eventArgs.Data}";
                 if (line.Length > MaxLineLength) line = line.Substring(0, MaxLineLength) + "…";
                 // LogEvent can run on any thread, so the queue is only touched under the lock;
-                // while 200 lines are waiting, new ones are discarded.
+                // while 200 lines are waiting, new ones are discarded and counted.
                 lock (OutboxLock)
                     if (Outbox.Count < 200) Outbox.Enqueue(line);  // The oldest lines already say what went wrong.
+                    else _dropped++;
             }
             finally
             {

@@ -221,7 +221,7 @@ namespace UnityEngine
 	{
 		public float x, y;
 		public Vector2(float x, float y) { this.x = x; this.y = y; }
-		public static Vector2 down => new(0f, -1f);
+		public static Vector2 up => new(0f, 1f);
 		public float sqrMagnitude => x * x + y * y;
 		public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
 	}

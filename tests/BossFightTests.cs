@@ -66,6 +66,17 @@ public class BossFightTests : Harness
 		Frame(1f);
 		Assert.True(coffin.fadedOut);
 		Assert.Empty(coffin.minibossEnemies);
+
+		InteractableCoffin late = Coffin(30f, 0f);
+		enemies.SpawnRemoteEnemy(4, new Vector3(31f, 0f, 0f), EEnemyFlag.Miniboss);
+		late.Interact();
+		Frame(25f);
+		Assert.False(late.fadedOut);
+		Object.Destroy(enemies.GetEnemy(4).gameObject);
+		Frame();
+		Frame(2f);
+		Assert.True(late.fadedOut);
+		Assert.Empty(late.minibossEnemies);
 	}
 
 	[Fact]

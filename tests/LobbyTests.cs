@@ -40,6 +40,7 @@ public class LobbyTests : Harness
 
 		SteamNetworkLobby lobby = BWFSteamManager.Instance.Lobby;
 		Assert.NotEqual(old, lobby.LobbyId);
+		Assert.Equal(SteamNetworkLobbyType.Private, lobby.LobbyType);
 		Assert.Equal(new[] { (lobby.LobbyId, Ben), (lobby.LobbyId, Cem) }, SteamMatchmaking.InvitesSent);
 		Assert.True(window.gameObject.activeSelf);
 		Assert.Same(lobby, window.Lobby);
