@@ -9,7 +9,6 @@
 namespace BonkWithFriends.Fixes;
 
 using Assets.Scripts.Actors.Enemies;
-using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
 using Megabonk.BonkWithFriends.Managers;
@@ -18,7 +17,6 @@ using Megabonk.BonkWithFriends.Networking.Steam;
 using UnityEngine;
 using HarmonyPatch = HarmonyLib.HarmonyPatch;
 using HarmonyPostfix = HarmonyLib.HarmonyPostfix;
-using HarmonyX = HarmonyLib.Harmony;
 using Object = UnityEngine.Object;
 using Time = UnityEngine.Time;
 

@@ -13,7 +13,6 @@ using UnityEngine;
 using HarmonyPatch = HarmonyLib.HarmonyPatch;
 using HarmonyPostfix = HarmonyLib.HarmonyPostfix;
 using HarmonyPrefix = HarmonyLib.HarmonyPrefix;
-using Object = UnityEngine.Object;
 using SpawnedObjectData = Megabonk.BonkWithFriends.Managers.World.SpawnedObjectData;
 using SpawnedObjectManager = Megabonk.BonkWithFriends.Managers.World.SpawnedObjectManager;
 using Time = UnityEngine.Time;

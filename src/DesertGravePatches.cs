@@ -12,7 +12,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Megabonk.BonkWithFriends.Managers;
 using Megabonk.BonkWithFriends.Managers.World;
-using System;
 using System.Collections.Generic;
 
 namespace BonkWithFriends.Fixes;

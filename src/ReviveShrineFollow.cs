@@ -18,7 +18,6 @@ using Megabonk.BonkWithFriends.Managers.Revive;
 using Megabonk.BonkWithFriends.MonoBehaviours.Player;
 using Steamworks;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace BonkWithFriends.Fixes;
 
