@@ -71,8 +71,7 @@ internal static class ChoiceGuard
 	/// </summary>
 	private static bool IsChoosing()
 	{
-		object value = LocalPauseSources == null ? null : LocalPauseSources.GetValue(null);
-		if (!(value is IEnumerable set)) return false;
+		if (LocalPauseSources?.GetValue(null) is not IEnumerable set) return false;
 		foreach (object reason in set)
 		{
 			// Matched by name; an empty or missing set means no choice.

@@ -51,13 +51,12 @@ internal static class CoffinPatches
     [HarmonyPatch(typeof(InteractableCoffin), nameof(InteractableCoffin.Start))]
     private static void Coffin_Start_Postfix(InteractableCoffin __instance)
     {
-        InteractableCoffin coffin = __instance;
         // The lambda reads SpawnPos when it is invoked, not at registration.
-        BossLink.AddAnchor(coffin, () => SpawnPos(coffin));
+        BossLink.AddAnchor(__instance, () => SpawnPos(__instance));
         KnownCoffins.RemoveAll(c => c == null);
         // Keeps at most one entry per coffin if Start reaches the same instance again.
-        if (!KnownCoffins.Contains(coffin))
-            KnownCoffins.Add(coffin);
+        if (!KnownCoffins.Contains(__instance))
+            KnownCoffins.Add(__instance);
     }
 
     [HarmonyPostfix]

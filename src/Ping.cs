@@ -269,10 +269,10 @@ namespace BonkWithFriends.Fixes
                 float age = Time.unscaledTime - marker.CreatedAt;
                 if (age > Lifetime)
                 {
-                    (expired ?? (expired = new List<ulong>())).Add(marker.Owner);
+                    (expired ??= new List<ulong>()).Add(marker.Owner);
                     continue;
                 }
-                DrawMarker(camera, marker, Mathf.Clamp01((Lifetime - age) / 1f));
+                DrawMarker(camera, marker, Mathf.Clamp01(Lifetime - age));
             }
 
             if (expired != null)

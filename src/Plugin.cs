@@ -80,7 +80,7 @@ namespace BonkWithFriends.Fixes
         {
             // Continues only on a client, or on the host when fromHost is set; otherwise it
             // returns true without relaying.
-            if ((!Bwf.IsClient && (!fromHost || !Bwf.IsHost))) return true;
+            if (!Bwf.IsClient && (!fromHost || !Bwf.IsHost)) return true;
 
             Megabonk.BonkWithFriends.Managers.World.SpawnedObjectManager objects =
                 Megabonk.BonkWithFriends.Managers.MatchContext.Current?.SpawnedObjects;

@@ -67,7 +67,7 @@ namespace BonkWithFriends.Fixes
             if (sender == _remoteLog) return;
             // Warnings and worse from every source; every level from this plugin.
             if (!ReferenceEquals(eventArgs.Source, Plugin.Logger)
-                && ((int)eventArgs.Level & (int)(LogLevel.Fatal | LogLevel.Error | LogLevel.Warning)) == 0)
+                && (eventArgs.Level & (LogLevel.Fatal | LogLevel.Error | LogLevel.Warning)) == 0)
                 return;
 
             _inLogEvent = true;
