@@ -166,9 +166,9 @@ internal static class RunSummary
 
     private static void OnRemoteStats(ulong sender, string payload)
     {
-        var p = payload.Split('|');
-        int I(int i) => int.TryParse(p[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;
-        if (p.Length < 7)
+        var parts = payload.Split('|');
+        int Field(int i) => int.TryParse(parts[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;
+        if (parts.Length < 7)
         {
             return;
         }
@@ -177,13 +177,13 @@ internal static class RunSummary
         Rows[sender] = new Row
         {
             Name = SteamFriends.GetFriendPersonaName(new CSteamID(sender)),
-            Kills = I(0),
-            BossKills = I(1),
-            Chests = I(2),
-            Gold = I(3),
-            Deaths = I(4),
-            Revives = I(5),
-            Damage = long.TryParse(p[6], NumberStyles.Integer, CultureInfo.InvariantCulture, out var d) ? d : 0,
+            Kills = Field(0),
+            BossKills = Field(1),
+            Chests = Field(2),
+            Gold = Field(3),
+            Deaths = Field(4),
+            Revives = Field(5),
+            Damage = long.TryParse(parts[6], NumberStyles.Integer, CultureInfo.InvariantCulture, out var d) ? d : 0,
         };
     }
 
@@ -230,8 +230,8 @@ internal static class RunSummary
             y += 24f;
             DrawRow(area.x + 10, y, widths, new[]
             {
-                row.Name, N(row.Kills), N(row.BossKills), N(row.Chests), N(row.Gold), N(row.Damage),
-                N(row.Deaths), N(row.Revives),
+                row.Name, Grouped(row.Kills), Grouped(row.BossKills), Grouped(row.Chests), Grouped(row.Gold),
+                Grouped(row.Damage), Grouped(row.Deaths), Grouped(row.Revives),
             }, _style);
         }
 
@@ -253,5 +253,5 @@ internal static class RunSummary
     /// <summary>
     /// German digit grouping, e.g. 98765 becomes "98.765".
     /// </summary>
-    private static string N(long value) => value.ToString("N0", CultureInfo.GetCultureInfo("de-DE"));
+    private static string Grouped(long value) => value.ToString("N0", CultureInfo.GetCultureInfo("de-DE"));
 }
